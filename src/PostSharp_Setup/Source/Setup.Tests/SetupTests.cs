@@ -52,6 +52,7 @@ namespace Setup.Tests
             Assert.Equal(0, Run(null, "/xd", target).ExitCode);
             Assert.True(File.Exists(Path.Combine(target, "Setup.exe")));
             Assert.True(File.Exists(Path.Combine(target, "setup.ini")));
+            Assert.Equal(0, Run(null, "/xd", target).ExitCode);
 
             Assert.Equal(1, Run(null, "/xd").ExitCode);
         }

@@ -239,12 +239,15 @@ namespace Setup
 
         private static void CopyFiles(string sourceDirectory, string targetDirectory)
         {
-            File.Delete(targetDirectory);
+            if (File.Exists(targetDirectory))
+            {
+                File.Delete(targetDirectory);
+            }
             Directory.CreateDirectory(targetDirectory);
 
             foreach (string fileName in Directory.GetFiles(sourceDirectory))
             {
-                File.Copy(fileName, Path.Combine(targetDirectory, Path.GetFileName(fileName)));
+                File.Copy(fileName, Path.Combine(targetDirectory, Path.GetFileName(fileName)), true);
             }
         }
     }
