@@ -60,13 +60,13 @@ namespace Setup
             // Parse command-line arguments.
             StringBuilder msiExtraParams = new StringBuilder();
             bool quiet = false;
-            bool showMsiExtraParams = false;
+            bool collectingMsiExtraParams = false;
             bool rawParams = false;
             for (int i = 0; i < args.Length; i++)
             {
                 string arg = args[i];
 
-                if (showMsiExtraParams)
+                if (collectingMsiExtraParams)
                 {
                     if (msiExtraParams.Length > 0)
                     {
@@ -89,7 +89,7 @@ namespace Setup
                     switch (arg.ToLowerInvariant())
                     {
                         case "-":
-                            showMsiExtraParams = true;
+                            collectingMsiExtraParams = true;
                             break;
 
                         case "/x":
